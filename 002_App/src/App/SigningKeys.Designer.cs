@@ -1,0 +1,8 @@
+namespace App
+{
+    internal static class SigningKeys
+    {
+        internal const string License = "<RSAKeyValue><Modulus>zD45kp7XZbLJqX+4rGyHOmAB6o3AMm8tIzU4bbMj3k3LgW0R2bkefpOJa9459S4otGlxlci77GL9vauVyV8xCnRx3A/vePpkjG/bfdNkPXpMCGJG8ZR1br/5Y7saMOult2j95LrkNUH/bMKENnxZgTP0FPN3vvmx1wTPgsd9SOiLTYsaz0loos8morc1Vg+IO/5bMOVtA+HgOSfQB++khZJ6AJ1bpvDQs0yn+nSvc3J8Tfs6wo63nwZRJ45V2zqGeyIpL8C+OkSmu6+OcEy+3NvoRd9l4FUcNKE5qtnzuHxEV5CjiFuWaaBMT6DuK9U91Tcv7TiyJ5bSdkK1mWaXyD2tYdI9MxJsI9N1MLOAWV+JtunjhXn8Oem+OVLdAp+i7vq7qSichteOIkEfDs0WUOeYv3EHq0texW7pgW+F6azN67mlOsEgdd1vlTyBuoi7XFZCLLDE5RFDHd4eESImiwYMmFDEuP8jmLpJS0aZW7LbiLmqd3yUSZFvuSPrsshX</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        internal const string Updates = "<RSAKeyValue><Modulus>zHpbdEwR4jfhrVuwEBmNG1VehjuW/71l0F9UCETssHm8DeihsJ9uVYU7/10rL0b9wBUP9Dxxs8Lur3H13k9wLwbfnY7BqB0S9awXoXhQ96VjTRk8KdZKz2scgW9m+8sbYHE8g2t/MT2o1UxSmbXvz+5JWbPsxE+JRysBVJDxd30DaMq0CVy+YHRA4t3Zt6B0TJ4SUP1T+f8FpQqmXsVY6JrBg2STMZVM09Hh6R//qMt6LBULIr60XPS6U2GyJAnts5vBJf01p0k1qw3e8HAoKUolJDFAV60hedE8SgmYbY8GVsT4qjG7/jWtZtGY4IWWQWzCHUlP2phjABUHobPK2B3fsfn6tfc6IRhKAVf9jJlc2/Ia0bR0IAMdtkD/cyeczRX10XSxirIpL+hMumFretdj7VcUgOQedMUz/ReKevg5BpRlo+ovXrT3MlwSUBGXyb07fRDAgX8DwjLk9trB4xOTopxzmaS6JUdWCPODiYh/6VL4IyRAmwJho/vy3mbl</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    }
+}
