@@ -33,13 +33,13 @@ internal sealed class ActivationForm : BaseForm
         Font = Theme2.Font(10);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         Canvas.Controls.Add(LogoFactory.CreateLogo(new Rectangle(28, 14, 56, 52)));
-        Label title = Theme2.Font(StringTable.CachedText123(), 26, true, false);
+        Label title = Theme2.CreateLabel(StringTable.CachedText123(), 26, true, false);
         title.Font = Theme2.Font(28);
         title.Location = new Point(28 + 70, 18);
-        Label message = Theme2.Font(StringTable.CachedText124(), 10, false, true);
+        Label message = Theme2.CreateLabel(StringTable.CachedText124(), 10, false, true);
         message.Location = new Point(30, 72);
         _key = new TextBox { Bounds = new Rectangle(30, 112, 500, 30), Font = Theme2.Font(12), BackColor = Theme2.Card, ForeColor = Theme2.Text, BorderStyle = BorderStyle.None, MaxLength = 100, UseSystemPasswordChar = true };
-        _message = Theme2.Font(StringTable.CachedText125(), 10, false, true);
+        _message = Theme2.CreateLabel(StringTable.CachedText125(), 10, false, true);
         _message.AutoSize = false;
         _message.Bounds = new Rectangle(30, 155, 500, 85);
         _continue = new ActionButton { Text = StringTable.CachedText126(), Primary = true, Bounds = new Rectangle(30, 252, 220, 34) };
@@ -62,7 +62,7 @@ internal sealed class ActivationForm : BaseForm
             OnBusy(true);
             try
             {
-                await LicenseManager.Current.Start();
+                await LicenseManager.Current.InitializeAsync();
             }
             catch (Exception E)
             {
@@ -102,8 +102,8 @@ internal sealed class ActivationForm : BaseForm
         try
         {
             // An empty key reuses the stored session.
-            if (_key.TextLength > 0) await LicenseManager.Current.Activate(_key.Text, _cancellation.Token);
-            else await LicenseManager.Current.Activate(_cancellation.Token);
+            if (_key.TextLength > 0) await LicenseManager.Current.ConfirmAsync(_key.Text, _cancellation.Token);
+            else await LicenseManager.Current.CheckAsync(_cancellation.Token);
             if (IsDisposed) return;
             // Saves before the pull, so the session is kept even if the pull fails or times out.
             LicenseManager.Current.Save(StringTable.CachedText8());

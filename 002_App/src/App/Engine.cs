@@ -30,6 +30,7 @@ namespace App
                 : throw new ArgumentException("Unknown game id " + id, "id");
         }
         private readonly IGameEngine engine;
+        public System.Collections.Generic.IReadOnlyList<string> Jobs => engine.Jobs;
         public bool IsRunning => engine.IsRunning;
         public bool IsConfigurationOpen => engine.IsConfigurationOpen;
         public string LastError => engine.LastError;

@@ -35,6 +35,11 @@ namespace App
 			// AutoSize is forced on regardless of what Theme.CreateLabel sets.
 			var label = Theme.CreateLabel(text, size, bold, secondary ? Muted : Text); label.AutoSize = true; return label;
 		}
+		internal static void Center(Form window)
+		{
+			Rectangle area = Screen.FromControl(window).WorkingArea;
+			window.Location = new Point(area.Left + (area.Width - window.Width) / 2, area.Top + (area.Height - window.Height) / 2);
+		}
 		internal static System.Drawing.Drawing2D.GraphicsPath Round(Rectangle bounds, int radius=0)
 		{
 			return Theme.CreateRoundedPath(bounds, radius);

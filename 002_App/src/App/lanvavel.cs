@@ -63,7 +63,7 @@ namespace App
         }
         internal static async Task PullAsync(CancellationToken cancellation)
         {
-            var snapshot = JsonHelper.DeserializeJson(await LicenseManager.Current.SendAsync("/v1/client/state", null, cancellation, null));
+            var snapshot = JsonHelper.DeserializeJson(await LicenseManager.Current.EncryptedPostAsync("/v1/client/state", null, cancellation, null));
             object raw;
             var state = snapshot.TryGetValue("state", out raw) ? raw as Dictionary<string, object> : null;
             if (state == null)
@@ -117,7 +117,7 @@ namespace App
         private static async Task WriteAsync(string scope, SyncAttempt attempt, CancellationToken cancellation)
         {
             var request = new Dictionary<string, object> { { "revision", attempt.Revision }, { "document", JsonHelper.DeserializeJson(attempt.Document) }, { "mutation", attempt.Mutation } };
-            var response = await LicenseManager.Current.SendAsync("/v1/client/state/" + scope, request, cancellation, "Mutation");
+            var response = await LicenseManager.Current.EncryptedPostAsync("/v1/client/state/" + scope, request, cancellation, "Mutation");
             var body = JsonHelper.DeserializeJson(response);
             Revisions[scope] = JsonHelper.GetLong(body, "revision");
             CloudPreferences.Acknowledge(scope, attempt.Document);
@@ -169,7 +169,7 @@ namespace App
                         if (consent.ShowDialog() != DialogResult.OK)
                             return;
                     }
-                    ClientAccess.Configure(new Action<string>(LicenseManager.Current.Accept));
+                    ClientAccess.Configure(new Action<string>(LicenseManager.Current.AssertCurrent));
                     Application.Run(new MainForm());
                 }
                 catch (Exception ex)

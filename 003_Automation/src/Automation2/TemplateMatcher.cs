@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
-using LanvaVel.Russia.Game.EngineHost;
+using static LanvaVel.Russia.Game.EngineHost;
 using Newtonsoft.Json.Linq;
 using App.Text;
 using Automation;

@@ -1,0 +1,5 @@
+// SKELETON (issue 7) - replace.
+namespace App
+{
+    internal sealed class MainForm : BaseForm { }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Drawing;
+using System.Linq;
+
+namespace LanvaVel.Contracts
+{
+    /// <summary>
+    /// The game window sizes the automation is laid out for.
+    /// </summary>
+    internal static class GameDisplayPolicy
+    {
+        internal static readonly Size[] Supported = { new Size(1920, 1080), new Size(2560, 1440) };
+
+        internal static void DemandSupported(int width, int height)
+        {
+            if (!Supported.Contains(new Size(width, height)))
+                throw new NotSupportedException("The game window is " + width + "x" + height + "; set the game to " + string.Join(" or ", Supported.Select(size => size.Width + "x" + size.Height)) + ".");
+        }
+    }
+}

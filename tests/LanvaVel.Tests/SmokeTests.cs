@@ -1,0 +1,10 @@
+using Xunit;
+
+public class SmokeTests
+{
+    [Fact]
+    public void GateRefusesWithoutCheck()
+    {
+        Assert.Throws<System.InvalidOperationException>(() => LanvaVel.Contracts.ClientAccess.Demand(Fonts.StringTable.CachedText9()));
+    }
+}
