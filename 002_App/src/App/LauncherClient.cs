@@ -137,7 +137,14 @@ namespace App
             var send=body==null?new Dictionary<string,object>():new Dictionary<string,object>(body);
             send["device"]=_hwid; send["product"]="LanvaVel"; return ApiClient.SendWithFallbackAsync(endpoint,send,_session,cancellation,role);
         }
-        internal void Save(string gameId) => throw new NotImplementedException(); // SKELETON (issue 3)
+        /// <summary>
+        /// Stores the session only while its lease passes the gate for that game, so a session
+        /// that was not validated is never kept.
+        /// </summary>
+        internal void Save(string gameId)
+        {
+            AssertCurrent(gameId); CredentialStore.WriteCredential(_session);
+        }
         internal void AssertCurrent(string gameId)
         {
             if(gameId != StringTable.CachedText8() && gameId != StringTable.CachedText9()) throw new InvalidOperationException("Unknown game selected.");
