@@ -58,6 +58,8 @@ namespace App
 		{
 			base.OnPaint(e);
 			Theme.PaintTint(e.Graphics, ClientRectangle, Fill, 8);
+			if (Border.A != 0)
+				using (Pen pen = new Pen(Border)) using (System.Drawing.Drawing2D.GraphicsPath path = Theme.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), 8)) e.Graphics.DrawPath(pen, path);
 		}
 		public Color Fill { get; set; } = Color.FromArgb(18, Theme.Text);
 		public Color Border { get; set; } = Color.Transparent;

@@ -233,7 +233,7 @@ namespace Automation
       control.ResumeLayout(false);
     }
 
-    private static int GetEditorWidth(Control editor, int rowWidth)
+    internal static int GetEditorWidth(Control editor, int rowWidth)
     {
       if (object.Equals(editor.Tag, (object) StringTable.EditorTag()))
         return 92;
@@ -252,7 +252,7 @@ namespace Automation
       return editor is TextBox ? Math.Min(200, Math.Max(90, editor.Width)) : Math.Min(280, Math.Max(100, TextRenderer.MeasureText(editor.Text, editor.Font).Width + 24));
     }
 
-    private static int MeasureLabelHeight(Label label, int width)
+    internal static int MeasureLabelHeight(Label label, int width)
     {
       // The width is at least 60 px and the result is at least 20 px. 2000 only bounds the
       // measuring area.
