@@ -350,7 +350,7 @@ namespace Automation
         {
           if (original is FarmSettingsRow farmRow)
           {
-            row.BackColor = Color.Transparent;
+            farmRow.BackColor = Color.Transparent;
             row.SizeChanged += (EventHandler) ((sender, e) =>
             {
               if (row.Width < 100)
