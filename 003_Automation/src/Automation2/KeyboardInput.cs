@@ -1,0 +1,16 @@
+using System.Windows.Forms;
+
+namespace Automation2
+{
+    internal static class KeyboardInput
+    {
+        /// <summary>
+        /// Presses and releases the key in the window. Callers pass true for <paramref name="flag"/>;
+        /// the window takes only whole presses, so it changes nothing here.
+        /// </summary>
+        internal static void B(Keys key, GameWindow window, bool flag)
+        {
+            window.PressKey(key);
+        }
+    }
+}
