@@ -15,7 +15,7 @@ namespace LanvaVel.Russia.Controls
 }
 namespace LanvaVel.Russia.Forms
 {
-    internal class DemorganJobSettingsRow : UserControl { internal int LayoutRow(int width) => throw new System.NotImplementedException(); }
-    internal class FarmSettingsRow : UserControl { internal int LayoutRow(int width) => throw new System.NotImplementedException(); }
-    internal class FishingSettingsRow : UserControl { internal int LayoutRow(int width) => throw new System.NotImplementedException(); }
+    internal class DemorganJobSettingsRow : UserControl { internal DemorganJobSettingsRow(System.Collections.Generic.IReadOnlyList<LanvaVel.Contracts.SettingRowBinding> bindings) { } internal int LayoutRow(int width) => throw new System.NotImplementedException(); }
+    internal class FarmSettingsRow : UserControl { internal FarmSettingsRow(System.Collections.Generic.IReadOnlyList<LanvaVel.Contracts.SettingRowBinding> bindings) { } internal int LayoutRow(int width) => throw new System.NotImplementedException(); }
+    internal class FishingSettingsRow : UserControl { internal FishingSettingsRow(System.Collections.Generic.IReadOnlyList<LanvaVel.Contracts.SettingRowBinding> bindings, System.Collections.Generic.IReadOnlyList<LanvaVel.Contracts.FishChoiceBinding> fish, string[] presets, System.Action<int> applyPreset) { } internal int LayoutRow(int width) => throw new System.NotImplementedException(); }
 }
