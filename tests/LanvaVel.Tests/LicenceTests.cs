@@ -26,34 +26,34 @@ public class LicenceTests
         using (new Env("LANVAVEL_API_ROOTS", "http://127.0.0.1:" + server.Port))
         using (new Env("ADVAPI32_STUB_DIR", credentials))
         {
-            Exception failure = null;
-            // Its own thread has no synchronization context, so the form installs the WinForms one.
-            var thread = new Thread(() =>
+            // The form's async handlers continue on this thread, through a context Pump runs (Mono's
+            // WinForms context posts to the thread that first made one, which may be another test's).
+            var previous = SynchronizationContext.Current;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(Pending);
+            try
             {
-                try
+                using (var form = new ActivationForm())
                 {
-                    using (var form = new ActivationForm())
-                    {
-                        form.Show();
-                        Label[] labels = form.Canvas.Controls.OfType<Label>().ToArray();
-                        Func<bool> noSignIn = () => labels.Any(label => label.Text == Fonts.StringTable.CachedText330());
-                        Pump(noSignIn);
-                        Assert.True(noSignIn());
-                        form.Canvas.Controls.OfType<TextBox>().Single().Text = "KEY-1234-5678";
-                        ((Button)form.AcceptButton).PerformClick();
-                        Func<bool> refused = () => labels.Any(label => label.Text == Refusal);
-                        Pump(refused);
-                        Assert.True(refused());
-                        Assert.True(form.Visible && form.DialogResult != DialogResult.OK);
-                        Assert.Throws<InvalidOperationException>(() => LicenseManager.Current.AssertCurrent(Fonts.StringTable.CachedText8()));
-                    }
+                    form.Show();
+                    Label[] labels = form.Canvas.Controls.OfType<Label>().ToArray();
+                    Func<bool> noSignIn = () => labels.Any(label => label.Text == Fonts.StringTable.CachedText330());
+                    Pump(noSignIn);
+                    Assert.True(noSignIn());
+                    form.Canvas.Controls.OfType<TextBox>().Single().Text = "KEY-1234-5678";
+                    ((Button)form.AcceptButton).PerformClick();
+                    Func<bool> refused = () => labels.Any(label => label.Text == Refusal);
+                    Pump(refused);
+                    Assert.True(refused());
+                    Assert.True(form.Visible && form.DialogResult != DialogResult.OK);
+                    Assert.Throws<InvalidOperationException>(() => LicenseManager.Current.AssertCurrent(Fonts.StringTable.CachedText8()));
                 }
-                catch (Exception ex) { failure = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
-            if (failure != null) throw new Exception("Activation failed", failure);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+                WindowsFormsSynchronizationContext.AutoInstall = true;
+            }
         }
         Directory.Delete(credentials, true);
     }
@@ -124,6 +124,7 @@ public class LicenceTests
         for (var clock = Stopwatch.StartNew(); !done() && clock.Elapsed < TimeSpan.FromSeconds(20);)
         {
             Application.DoEvents();
+            while (Pending.Queue.TryDequeue(out var post)) post.Key(post.Value);
             Thread.Sleep(20);
         }
     }
@@ -138,6 +139,14 @@ public class LicenceTests
     }
 
     /// <summary>stubs/licence_server.py on a free loopback port, stopped when disposed.</summary>
+    private static readonly QueueContext Pending = new QueueContext();
+
+    private sealed class QueueContext : SynchronizationContext
+    {
+        internal readonly System.Collections.Concurrent.ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>> Queue = new System.Collections.Concurrent.ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>>();
+        public override void Post(SendOrPostCallback callback, object state) => Queue.Enqueue(new KeyValuePair<SendOrPostCallback, object>(callback, state));
+    }
+
     private sealed class StandIn : IDisposable
     {
         internal readonly int Port = FreePort();

@@ -21,16 +21,15 @@ public class MainFormTests
         {
             form.Show();
             All<ServerButton>(form).Single(button => button.Text == StringTable.CachedText9()).PerformClick();
-            string job = form.Engine.Jobs.First(name => form.Engine.GetSettingsPresentation(name).Any(binding => binding.Kind == SettingKind.Toggle));
+            string job = form.Engine.Jobs.First(name => form.Engine.GetSettingsPresentation(name).Any(binding => binding.Kind == SettingKind.Percent));
             All<NavItem>(form).Single(item => item.JobId == job).PerformClick();
             Assert.Equal(job, form.Engine.SelectedJob);
             Assert.NotEmpty(All<Form>(form));
             All<NavItem>(form).Single(item => item.JobId == null).PerformClick();
-            var setting = form.Engine.GetSettingsPresentation(job).First(binding => binding.Kind == SettingKind.Toggle);
-            int before = setting.Value;
+            var setting = form.Engine.GetSettingsPresentation(job).First(binding => binding.Kind == SettingKind.Percent);
             var row = All<SettingRow>(form).First(candidate => All<Label>(candidate).Any(label => label.Text == setting.Title));
-            All<SettingCheckBox>(row).Single().Checked ^= true;
-            Assert.NotEqual(before, setting.Value);
+            All<PercentSlider>(row).Single().Value = setting.Value % 100 + 1;
+            Assert.Equal(All<PercentSlider>(row).Single().Value, setting.Value);
             All<NavItem>(form).Single(item => item.JobId == job).PerformClick();
             All<ActionButton>(form).Single(button => button.Text == "Start").PerformClick();
             var refusal = Assert.ThrowsAny<Exception>(() => ClientAccess.Demand(StringTable.CachedText9()));
@@ -67,7 +66,7 @@ public class MainFormTests
     }
 
     [Fact]
-    public void ChangingTheGameDisposesTheEngine()
+    public void ChangingTheGameReplacesTheEngineAndItsPage()
     {
         using (var form = new MainForm())
         {

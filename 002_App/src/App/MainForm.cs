@@ -19,12 +19,11 @@ namespace App
     internal sealed class MainForm : BaseForm
     {
         private const int WmHotKey = 0x0312, StartHotKey = 1, StopHotKey = 2;
-        private const string FishingJob = "Fishing";
         private static readonly Color MajesticAccent = Color.FromArgb(232, 170, 76), RussiaAccent = Color.FromArgb(222, 96, 96);
-        private static readonly string[] FunctionKeys = Enumerable.Range(1, 12).Select(number => "F" + number).ToArray();
+        // Index 0 is no shortcut; 1..12 are F1..F12.
+        private static readonly string[] FunctionKeys = new[] { "None" }.Concat(Enumerable.Range(1, 12).Select(number => "F" + number)).ToArray();
         // The index is the RegisterHotKey modifier set: MOD_ALT 1, MOD_CONTROL 2, MOD_SHIFT 4.
         private static readonly string[] ModifierSets = Enumerable.Range(0, 8).Select(set => set == 0 ? "No modifier" : string.Join("+", new[] { (set & 2) != 0 ? "Ctrl" : null, (set & 1) != 0 ? "Alt" : null, (set & 4) != 0 ? "Shift" : null }.Where(name => name != null))).ToArray();
-        private static readonly string[] FishPresets = { "Preset 1", "Preset 2", "Preset 3" };
 
         [DllImport("user32.dll")]
         private static extern bool RegisterHotKey(IntPtr window, int id, int modifiers, int key);
@@ -135,12 +134,12 @@ namespace App
             {
                 foreach (var binding in _engine.GetSettingsPresentation(_engine.SelectedJob))
                     rows.Add(new SettingRow(binding.Title, binding.Description, Editor(binding)));
-                if (_engine.SelectedJob == FishingJob)
+                if (_engine.SelectedJob == LanvaVel.Russia.Game.EngineHost.Fishing)
                 {
                     foreach (var fish in _engine.GetFishPresentation())
                         rows.Add(new SettingRow(fish.Title, null, Toggle(fish.Checked, on => fish.Checked = on)));
                     // A preset changes the fish choices, so the rows are built again after the menu closes.
-                    rows.Add(new SettingRow("Fish preset", null, Choice(FishPresets, 0, preset => { _engine.ApplyFishPreset(preset); BeginInvoke((Action)ShowConfiguration); })));
+                    rows.Add(new SettingRow("Fish preset", null, Choice(LanvaVel.Russia.Game.RussiaSettings.PresetNames, 0, preset => { _engine.ApplyFishPreset(preset); BeginInvoke((Action)ShowConfiguration); })));
                 }
             }
             rows.Add(new SettingRow("Hide from the taskbar", null, Toggle(_engine.HideTaskbar, on => { _engine.ApplyApplicationSettings(on, _engine.SoundMuted); ShowInTaskbar = !on; })));
@@ -237,8 +236,8 @@ namespace App
 
         private void ShowContent(params Control[] parts)
         {
-            // The page belongs to its engine, so it is taken out before the rest is disposed.
-            _page?.Parent?.Controls.Remove(_page);
+            // GetPage builds a new page each time, so the shown one goes with the rest.
+            _page?.Dispose();
             _page = null;
             var stack = new TintedPanel { Height = parts.Sum(part => part.Height) };
             // Docked to the top, the last control added goes highest.
@@ -278,7 +277,7 @@ namespace App
         private SettingRow Shortcut(bool start)
         {
             int key = start ? _engine.StartKey : _engine.StopKey, modifiers = start ? _engine.StartModifiers : _engine.StopModifiers;
-            var keys = Choice(FunctionKeys, key - (int)Keys.F1, index => _engine.SetShortcut(start, (int)Keys.F1 + index, start ? _engine.StartModifiers : _engine.StopModifiers));
+            var keys = Choice(FunctionKeys, key == 0 ? 0 : key - (int)Keys.F1 + 1, index => _engine.SetShortcut(start, index == 0 ? 0 : (int)Keys.F1 + index - 1, start ? _engine.StartModifiers : _engine.StopModifiers));
             var sets = Choice(ModifierSets, modifiers & 7, set => _engine.SetShortcut(start, start ? _engine.StartKey : _engine.StopKey, set));
             return new SettingRow(start ? "Start shortcut" : "Stop shortcut", null, sets, keys);
         }
@@ -306,8 +305,10 @@ namespace App
             UnregisterHotKey(Handle, StopHotKey);
             if (_engine == null || !_game.Visible)
                 return;
-            RegisterHotKey(Handle, StartHotKey, _engine.StartModifiers, _engine.StartKey);
-            RegisterHotKey(Handle, StopHotKey, _engine.StopModifiers, _engine.StopKey);
+            if (_engine.StartKey != 0)
+                RegisterHotKey(Handle, StartHotKey, _engine.StartModifiers, _engine.StartKey);
+            if (_engine.StopKey != 0)
+                RegisterHotKey(Handle, StopHotKey, _engine.StopModifiers, _engine.StopKey);
         }
 
         private async Task RunAsync(Func<Task> action)
