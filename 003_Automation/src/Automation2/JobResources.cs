@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using OpenCvSharp;
 using Size = System.Drawing.Size;
@@ -10,7 +11,7 @@ namespace Automation2
     /// <summary>
     /// Reads the jobs' data files and template images, shipped beside the exe under Content.
     /// Regions.json holds, per resolution ("1920x1080"), named regions as [x, y, width, height] and
-    /// named sizes as [width, height]. Templates/&lt;resolution&gt;/&lt;name&gt;.png are the
+    /// named sizes as [width, height] and named point lists as [[x, y], ...]. Templates/&lt;resolution&gt;/&lt;name&gt;.png are the
     /// templates drawn for that resolution.
     /// </summary>
     internal static class JobResources
@@ -27,6 +28,14 @@ namespace Automation2
         {
             JArray values = Read(window, name);
             return new Size((int)values[0], (int)values[1]);
+        }
+
+        /// <summary>
+        /// Named points, stored as a list of [x, y].
+        /// </summary>
+        internal static System.Drawing.Point[] GetPoints(GameWindow window, string name)
+        {
+            return Read(window, name).Select(point => new System.Drawing.Point((int)point[0], (int)point[1])).ToArray();
         }
 
         /// <summary>

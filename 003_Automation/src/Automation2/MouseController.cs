@@ -11,6 +11,16 @@ namespace Automation2
         }
 
         /// <summary>
+        /// Presses at one point, moves smoothly to the other over the delay (ms) and releases there.
+        /// </summary>
+        internal static void Drag(GameWindow window, Point from, Point to, int delay)
+        {
+            window.LeftDown(from.X, from.Y);
+            MoveSmoothly(10, to, window, delay);
+            window.LeftUp(to.X, to.Y);
+        }
+
+        /// <summary>
         /// Moves the cursor from where it is to the point in equal steps, spreading the delay (ms)
         /// over them.
         /// </summary>
