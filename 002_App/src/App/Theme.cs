@@ -40,7 +40,7 @@ namespace App
 
         internal static Label CreateLabel(string text, float size, bool bold, Color? color)
         {
-            return new Label { Text = text, AutoSize = true, Font = CreateFont(size, bold, Fonts.StringTable.CachedText7()), ForeColor = color ?? Text, BackColor = Color.Transparent, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft };
+            return new Label { Text = text, Font = CreateFont(size, bold, Fonts.StringTable.CachedText7()), ForeColor = color ?? Text, BackColor = Color.Transparent, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft };
         }
 
         /// <summary>Mixes b into a by amount (0 gives a, 1 gives b); alpha is taken from a.</summary>

@@ -1,6 +1,6 @@
 using Xunit;
 
-public class SmokeTests
+public class ClientAccessTests
 {
     [Fact]
     public void GateRefusesWithoutCheck()
