@@ -157,7 +157,7 @@ namespace App
                     var metadataCache = Path.Combine(AppPaths.DataRoot, "LanvaVel", "WebView2");
                     Directory.CreateDirectory(metadataCache);
                     Environment.SetEnvironmentVariable("LANVAVEL_WEBVIEW2_CACHE", metadataCache, EnvironmentVariableTarget.Process);
-                    Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", metadataCache, EnvironmentVariableTarget.Process);
+                    Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", metadataCache, EnvironmentVariableTarget.Process);
                     // Must run before any window is created to take effect.
                     SetProcessDPIAware();
                     Application.EnableVisualStyles();

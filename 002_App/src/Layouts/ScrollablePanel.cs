@@ -59,6 +59,7 @@ namespace Layouts
             }
             Control content = this._content;
             this._content = null;
+            content.SizeChanged -= OnContentSizeChanged;
             Controls.Remove(content);
             if (dispose)
             {

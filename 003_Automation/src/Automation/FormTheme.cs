@@ -472,6 +472,7 @@ namespace Automation
           row.Controls.Add(original);
           flow.Controls.Add((Control) row);
           bool arranging = false;
+          Font infoFont = FormTheme.CreateFont(9.5f);
           row.SizeChanged += (EventHandler) ((sender, e) =>
           {
             if (arranging)
@@ -485,7 +486,7 @@ namespace Automation
               {
                 label.AutoSize = false;
                 label.ForeColor = FormTheme.Muted;
-                label.Font = FormTheme.CreateFont(9.5f);
+                label.Font = infoFont;
                 label.TextAlign = ContentAlignment.MiddleLeft;
                 label.SetBounds(14, top, Math.Max(100, row.Width - 28), FormTheme.MeasureLabelHeight(label, row.Width - 28));
                 top += label.Height + 2;

@@ -229,17 +229,18 @@ namespace Automation2
                     if (searchArea == SearchArea) ClearPaletteBand(source, screenMask);
                     MatchResult result = expectedIdentity < 0 ? MatchRegions(source, screenMask)
                         : MatchSingle(source, _templates[expectedIdentity], searchArea, expectedIdentity);
-                    // The match is checked by its grip position against the expected point,
-                    // whether or not an identity was given.
-                    if (result != null && expectedPosition.HasValue && (Math.Abs(result.Position.X - expectedPosition.Value.X)
-                        > tolerance || Math.Abs(result.Position.Y - expectedPosition.Value.Y) > tolerance))
+                    // The match, upright or rotated, is checked by its grip position against the
+                    // expected point, whether or not an identity was given.
+                    bool IsFar(MatchResult match) => expectedPosition.HasValue && (Math.Abs(match.Position.X - expectedPosition.Value.X)
+                        > tolerance || Math.Abs(match.Position.Y - expectedPosition.Value.Y) > tolerance);
+                    if (result != null && IsFar(result))
                         result = null;
                     // A rotated search runs only for open searches, and then only when the upright
                     // result is missing or below 0.93.
                     if (expectedIdentity < 0 && (result == null || result.Confidence < 0.93))
                     {
                         MatchResult rotated = MatchRotated(source, screenMask);
-                        if (rotated != null && (result == null || rotated.Confidence > result.Confidence)) result = rotated;
+                        if (rotated != null && !IsFar(rotated) && (result == null || rotated.Confidence > result.Confidence)) result = rotated;
                     }
                     // The next open search starts with the template after the one found. Because
                     // candidates must strictly beat the best, this order only decides ties.
