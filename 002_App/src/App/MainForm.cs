@@ -38,7 +38,6 @@ namespace App
         private readonly Label _licence = Theme2.CreateLabel("", 9, false, true);
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 1000 };
         private Engine _engine;
-        private Form _page;
         private bool _checking;
 
         internal Engine Engine => _engine;
@@ -123,7 +122,6 @@ namespace App
             page.Visible = true;
             var guide = new GuideView(string.Join(Environment.NewLine, _engine.GetJobGuide(job)), _engine.GetJobGuideImage(job), ClientSize);
             ShowContent(page, guide);
-            _page = page;
         }
 
         internal void ShowConfiguration()
@@ -236,9 +234,7 @@ namespace App
 
         private void ShowContent(params Control[] parts)
         {
-            // GetPage builds a new page each time, so the shown one goes with the rest.
-            _page?.Dispose();
-            _page = null;
+            // SetContent disposes the shown stack, and with it the page GetPage built for it.
             var stack = new TintedPanel { Height = parts.Sum(part => part.Height) };
             // Docked to the top, the last control added goes highest.
             foreach (var part in Enumerable.Reverse(parts))

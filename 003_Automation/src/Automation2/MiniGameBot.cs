@@ -38,7 +38,7 @@ namespace Automation2
                 while (true)
                 {
                     ThrowIfStopped();
-                    using (Bitmap screen = Capture())
+                    using (Bitmap screen = _window.Capture())
                     {
                         // Without the anchor the game is not open; an empty field is waited out
                         // until the next one is dealt.
@@ -67,12 +67,10 @@ namespace Automation2
             {
                 MouseController.Drag(_window, tile, cell, 200);
                 DelayHelper.Delay(_token, _random, 200, 400);
-                using (Bitmap after = Capture())
+                using (Bitmap after = _window.Capture())
                     if (!matcher.VerifyTemplateAt(after, unknown, cell))
                         ErrorLogger.LogException(new InvalidOperationException("The piece at " + tile + " did not move to " + cell + "."));
             }
         }
-
-        private Bitmap Capture() => ImageMatcher.B(_window, new Rectangle(Point.Empty, _window.Resolution));
     }
 }

@@ -11,10 +11,13 @@ namespace LanvaVel.Contracts
     {
         internal static readonly Size[] Supported = { new Size(1920, 1080), new Size(2560, 1440) };
 
+        /// <summary>The supported sizes as the user reads them: "1920x1080 or 2560x1440".</summary>
+        internal static string SupportedSizes => string.Join(" or ", Supported.Select(size => size.Width + "x" + size.Height));
+
         internal static void DemandSupported(int width, int height)
         {
             if (!Supported.Contains(new Size(width, height)))
-                throw new NotSupportedException("The game window is " + width + "x" + height + "; set the game to " + string.Join(" or ", Supported.Select(size => size.Width + "x" + size.Height)) + ".");
+                throw new NotSupportedException("The game window is " + width + "x" + height + "; set the game to " + SupportedSizes + ".");
         }
     }
 }

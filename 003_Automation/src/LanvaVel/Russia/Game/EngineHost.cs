@@ -150,8 +150,7 @@ namespace LanvaVel.Russia.Game
             PageForm page = new PageForm { TopLevel = false, FormBorderStyle = FormBorderStyle.None, Name = name };
             if (name == App.Text.StringTable.InfoPageName())
             {
-                string sizes = string.Join(" or ", GameDisplayPolicy.Supported.Select(size => size.Width + "x" + size.Height));
-                foreach (string line in new[] { "Jobs: " + string.Join(", ", JobNames), "Game window: " + sizes })
+                foreach (string line in new[] { "Jobs: " + string.Join(", ", JobNames), "Game window: " + GameDisplayPolicy.SupportedSizes })
                 {
                     Panel item = new Panel();
                     item.Controls.Add(new Label { Text = line });

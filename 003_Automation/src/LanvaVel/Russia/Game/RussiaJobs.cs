@@ -98,7 +98,7 @@ namespace LanvaVel.Russia.Game
 
         private static BoardSnapshot ReadBoard(GameWindow window, CardGrid grid)
         {
-            using (Bitmap capture = ImageMatcher.B(window, new Rectangle(Point.Empty, window.Resolution)))
+            using (Bitmap capture = window.Capture())
                 return BoardReader.ReadBoard(capture, grid);
         }
 
