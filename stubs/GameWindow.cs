@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-namespace Automation2
+namespace Automation
 {
     internal sealed class GameWindow
     {

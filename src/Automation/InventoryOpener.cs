@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 using App.Text;
-using Automation2;
 using LanvaVel.Russia.Forms;
 using LanvaVel.Russia.Game;
 

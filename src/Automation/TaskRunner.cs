@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Automation2;
 using LanvaVel.Russia.Game;
 
 namespace Automation

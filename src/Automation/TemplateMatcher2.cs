@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using App.Text;
-using Automation2;
 using OpenCvSharp;
 using LanvaVel.Contracts;
 using Point = OpenCvSharp.Point;

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using Automation2;
+using Automation;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using Xunit;

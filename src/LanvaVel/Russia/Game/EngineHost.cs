@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using App;
 using Automation;
-using Automation2;
 using LanvaVel.Contracts;
 using LanvaVel.Russia.Forms;
 using Newtonsoft.Json.Linq;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using Automation;
-using Automation2;
 
 namespace LanvaVel.Russia.Game
 {

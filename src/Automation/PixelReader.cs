@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 
-namespace Automation2
+namespace Automation
 {
     internal static class PixelReader
     {

@@ -5,7 +5,7 @@ using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using Point = System.Drawing.Point;
 
-namespace Automation2
+namespace Automation
 {
     internal static class ImageMatcher
     {

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Threading;
 
-namespace Automation2
+namespace Automation
 {
     internal static class MouseController
     {

@@ -1,7 +1,7 @@
 using System;
 using OpenCvSharp;
 
-namespace Automation2
+namespace Automation
 {
     /// <summary>A piece TemplateMatcher found: which template, how sure, and where on screen.</summary>
     internal sealed class MatchResult

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Threading;
 using LanvaVel.Russia.Game;
 
-namespace Automation2
+namespace Automation
 {
     /// <summary>
     /// The pieces job: drags each piece it knows to the palette slot of its category and moves a

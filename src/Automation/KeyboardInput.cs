@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace Automation2
+namespace Automation
 {
     internal static class KeyboardInput
     {

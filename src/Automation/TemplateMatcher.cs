@@ -7,11 +7,10 @@ using OpenCvSharp.Extensions;
 using static LanvaVel.Russia.Game.EngineHost;
 using Newtonsoft.Json.Linq;
 using App.Text;
-using Automation;
 using Point = OpenCvSharp.Point;
 using Size = OpenCvSharp.Size;
 
-namespace Automation2
+namespace Automation
 {
     internal sealed class TemplateMatcher : IDisposable
     {

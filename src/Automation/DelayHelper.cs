@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using App.Text;
 
-namespace Automation2
+namespace Automation
 {
     internal static class DelayHelper
     {

@@ -1,4 +1,4 @@
-namespace Automation2
+namespace Automation
 {
 	using global::System;
 	using global::System.IO;

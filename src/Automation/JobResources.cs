@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 using OpenCvSharp;
 using Size = System.Drawing.Size;
 
-namespace Automation2
+namespace Automation
 {
     /// <summary>
     /// Reads the jobs' data files and template images, shipped beside the exe under Content.

@@ -4,7 +4,7 @@ using System.IO;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 
-namespace Automation2
+namespace Automation
 {
     internal static class ScreenHelper
     {
