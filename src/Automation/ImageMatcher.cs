@@ -12,7 +12,7 @@ namespace Automation
         /// <summary>
         /// Captures a region of the window's current frame.
         /// </summary>
-        internal static Bitmap B(GameWindow window, Rectangle region)
+        internal static Bitmap CaptureRegion(GameWindow window, Rectangle region)
         {
             using (Bitmap frame = window.Capture())
             {
@@ -24,10 +24,10 @@ namespace Automation
         /// Looks once for any of the templates in the region. The location is in window coordinates:
         /// the match's top-left corner, or its centre when <paramref name="center"/> is set.
         /// </summary>
-        internal static bool A(Mat[] templates, Rect region, double threshold, bool center, out Point location, GameWindow window)
+        internal static bool FindTemplate(Mat[] templates, Rect region, double threshold, bool center, out Point location, GameWindow window)
         {
             location = Point.Empty;
-            using (Bitmap capture = B(window, new Rectangle(region.X, region.Y, region.Width, region.Height)))
+            using (Bitmap capture = CaptureRegion(window, new Rectangle(region.X, region.Y, region.Width, region.Height)))
             using (Mat captured = BitmapConverter.ToMat(capture))
             using (Mat scores = new Mat())
             {
@@ -58,12 +58,12 @@ namespace Automation
         /// Looks every interval ms until a template appears, or with <paramref name="waitForAbsence"/>
         /// until none is left. Returns false when the timeout passes or the token is cancelled first.
         /// </summary>
-        internal static bool A(Mat[] templates, Rect region, double threshold, bool center, out Point location, GameWindow window, CancellationToken cancellation, int timeout, int interval, bool waitForAbsence)
+        internal static bool FindTemplate(Mat[] templates, Rect region, double threshold, bool center, out Point location, GameWindow window, CancellationToken cancellation, int timeout, int interval, bool waitForAbsence)
         {
             Stopwatch stopwatch = Stopwatch.StartNew();
             while (true)
             {
-                if (A(templates, region, threshold, center, out location, window) != waitForAbsence)
+                if (FindTemplate(templates, region, threshold, center, out location, window) != waitForAbsence)
                 {
                     return true;
                 }

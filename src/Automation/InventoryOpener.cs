@@ -84,29 +84,29 @@ namespace Automation
                 Point location;
                 // Checks before pressing anything, so an inventory that is already open is left
                 // alone. The loop ends only on a match or on cancellation.
-                while (!ImageMatcher.A(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow) && !_cancellationToken.IsCancellationRequested)
+                while (!ImageMatcher.FindTemplate(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow) && !_cancellationToken.IsCancellationRequested)
                 {
                     if (FishingSettingsForm.KeyInventory == Keys.None)
                     {
-                        KeyboardInput.B(Keys.I, _gameWindow, true);
-                        if (ImageMatcher.A(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 3000, 100, false))
+                        KeyboardInput.PressKey(Keys.I, _gameWindow, true);
+                        if (ImageMatcher.FindTemplate(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 3000, 100, false))
                         {
                             FishingSettingsForm.KeyInventory = Keys.I;
                             break;
                         }
-                        KeyboardInput.B(Keys.Tab, _gameWindow, true);
-                        if (ImageMatcher.A(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 3000, 100, false))
+                        KeyboardInput.PressKey(Keys.Tab, _gameWindow, true);
+                        if (ImageMatcher.FindTemplate(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 3000, 100, false))
                         {
                             FishingSettingsForm.KeyInventory = Keys.Tab;
                             break;
                         }
                         continue;
                     }
-                    KeyboardInput.B(FishingSettingsForm.KeyInventory, _gameWindow, true);
+                    KeyboardInput.PressKey(FishingSettingsForm.KeyInventory, _gameWindow, true);
 
                     // The configured key gets up to 5 s to show the inventory before it is pressed
                     // again.
-                    if (ImageMatcher.A(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 5000, 100, false))
+                    if (ImageMatcher.FindTemplate(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 5000, 100, false))
                     {
                         break;
                     }
@@ -133,10 +133,10 @@ namespace Automation
                 Point location;
                 // Keeps pressing the stored key while the inventory template is still visible,
                 // until cancelled.
-                while (ImageMatcher.A(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow) && !_cancellationToken.IsCancellationRequested)
+                while (ImageMatcher.FindTemplate(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow) && !_cancellationToken.IsCancellationRequested)
                 {
-                    KeyboardInput.B(FishingSettingsForm.KeyInventory, _gameWindow, true);
-                    if (ImageMatcher.A(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 5000, 100, true))
+                    KeyboardInput.PressKey(FishingSettingsForm.KeyInventory, _gameWindow, true);
+                    if (ImageMatcher.FindTemplate(_templateMats, _openInventoryRegion, 0.8, false, out location, _gameWindow, _cancellationToken, 5000, 100, true))
                     {
                         break;
                     }
@@ -170,7 +170,7 @@ namespace Automation
             // Move the cursor onto the item and pause before pressing the use key.
             MouseController.MoveSmoothly(_random.Next(40, 60), point, _gameWindow, 100);
             Sleep(500, 800);
-            KeyboardInput.B(Keys.E, _gameWindow, true);
+            KeyboardInput.PressKey(Keys.E, _gameWindow, true);
             // The cursor parks 10–49 px right of the inventory region, −50 to 49 px from its
             // vertical middle, which moves it off the item.
             Point away = new Point(_inventoryRegion.Right + _random.Next(10, 50), _inventoryRegion.Top + _inventoryRegion.Height / 2 + _random.Next(-50, 50));

@@ -8,7 +8,7 @@ namespace Automation
         /// Presses and releases the key in the window. Callers pass true for <paramref name="flag"/>;
         /// the window takes only whole presses, so it changes nothing here.
         /// </summary>
-        internal static void B(Keys key, GameWindow window, bool flag)
+        internal static void PressKey(Keys key, GameWindow window, bool flag)
         {
             window.PressKey(key);
         }

@@ -104,7 +104,7 @@ namespace Automation
             {
                 return false;
             }
-            Bitmap capture = ImageMatcher.B(window, _bounds);
+            Bitmap capture = ImageMatcher.CaptureRegion(window, _bounds);
             try
             {
                 // ContainsTemplate returns false for a null capture.

@@ -50,14 +50,14 @@ public class GameWindowTests
         WithFrames(() =>
         {
             GameWindow window = GameWindow.Find();
-            Assert.True(ImageMatcher.A(new[] { template }, region, 0.9, false, out System.Drawing.Point at, window));
+            Assert.True(ImageMatcher.FindTemplate(new[] { template }, region, 0.9, false, out System.Drawing.Point at, window));
             Assert.Equal(new System.Drawing.Point(140, 90), at);
             Stopwatch watch = Stopwatch.StartNew();
-            Assert.False(ImageMatcher.A(new[] { template }, region, 0.9, false, out at, window, CancellationToken.None, 300, 50, true));
+            Assert.False(ImageMatcher.FindTemplate(new[] { template }, region, 0.9, false, out at, window, CancellationToken.None, 300, 50, true));
             Assert.True(watch.ElapsedMilliseconds >= 300);
             // Any input shows the next frame, where the template is gone.
-            KeyboardInput.B(Keys.Space, window, true);
-            Assert.True(ImageMatcher.A(new[] { template }, region, 0.9, false, out at, window, CancellationToken.None, 300, 50, true));
+            KeyboardInput.PressKey(Keys.Space, window, true);
+            Assert.True(ImageMatcher.FindTemplate(new[] { template }, region, 0.9, false, out at, window, CancellationToken.None, 300, 50, true));
         }, shown, blank);
     }
 

@@ -113,7 +113,7 @@ namespace LanvaVel.Russia.Game
                 while (true)
                 {
                     VisionResult seen;
-                    using (Bitmap capture = ImageMatcher.B(window, region))
+                    using (Bitmap capture = ImageMatcher.CaptureRegion(window, region))
                         seen = detector.Detect(capture);
                     if (!seen.Visible || seen.Complete)
                         return;
