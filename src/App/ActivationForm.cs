@@ -28,18 +28,18 @@ internal sealed class ActivationForm : BaseForm
         ClientSize = new Size(560, 340);
         MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = Theme2.Canvas;
-        ForeColor = Theme2.Text;
-        Font = Theme2.Font(10);
+        BackColor = LegacyTheme.Canvas;
+        ForeColor = LegacyTheme.Text;
+        Font = LegacyTheme.Font(10);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         Canvas.Controls.Add(LogoFactory.CreateLogo(new Rectangle(28, 14, 56, 52)));
-        Label title = Theme2.CreateLabel(StringTable.CachedText123(), 26, true, false);
-        title.Font = Theme2.Font(28);
+        Label title = LegacyTheme.CreateLabel(StringTable.CachedText123(), 26, true, false);
+        title.Font = LegacyTheme.Font(28);
         title.Location = new Point(28 + 70, 18);
-        Label message = Theme2.CreateLabel(StringTable.CachedText124(), 10, false, true);
+        Label message = LegacyTheme.CreateLabel(StringTable.CachedText124(), 10, false, true);
         message.Location = new Point(30, 72);
-        _key = new TextBox { Bounds = new Rectangle(30, 112, 500, 30), Font = Theme2.Font(12), BackColor = Theme2.Card, ForeColor = Theme2.Text, BorderStyle = BorderStyle.None, MaxLength = 100, UseSystemPasswordChar = true };
-        _message = Theme2.CreateLabel(StringTable.CachedText125(), 10, false, true);
+        _key = new TextBox { Bounds = new Rectangle(30, 112, 500, 30), Font = LegacyTheme.Font(12), BackColor = LegacyTheme.Card, ForeColor = LegacyTheme.Text, BorderStyle = BorderStyle.None, MaxLength = 100, UseSystemPasswordChar = true };
+        _message = LegacyTheme.CreateLabel(StringTable.CachedText125(), 10, false, true);
         _message.AutoSize = false;
         _message.Bounds = new Rectangle(30, 155, 500, 85);
         _continue = new ActionButton { Text = StringTable.CachedText126(), Primary = true, Bounds = new Rectangle(30, 252, 220, 34) };
@@ -58,7 +58,7 @@ internal sealed class ActivationForm : BaseForm
         Shown += async delegate
         {
             WindowMessenger.Attach(Handle);
-            Theme2.Center(this);
+            LegacyTheme.Center(this);
             OnBusy(true);
             try
             {

@@ -32,10 +32,10 @@ namespace App
 
         private readonly HomeBackdrop _home = new HomeBackdrop { Dock = DockStyle.Fill };
         private readonly TintedPanel _game = new TintedPanel { Dock = DockStyle.Fill, Visible = false };
-        private readonly TintedPanel2 _jobs = new TintedPanel2 { Dock = DockStyle.Left, Width = 210 };
+        private readonly FilledPanel _jobs = new FilledPanel { Dock = DockStyle.Left, Width = 210 };
         private readonly ScrollablePanel _content = new ScrollablePanel { Dock = DockStyle.Fill };
         private readonly MessageButton _message = new MessageButton { Bounds = new Rectangle(310, 12, 420, 38), Visible = false, TextAlign = ContentAlignment.MiddleLeft };
-        private readonly Label _licence = Theme2.CreateLabel("", 9, false, true);
+        private readonly Label _licence = LegacyTheme.CreateLabel("", 9, false, true);
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 1000 };
         private Engine _engine;
         private bool _checking;
@@ -53,7 +53,7 @@ namespace App
             Canvas.Controls.AddRange(new Control[] { _game, _home, top });
             var logo = new LogoButton("App.HomeLogo.png") { Bounds = new Rectangle(14, 12, 132, 40) };
             logo.Click += delegate { GoHome(); };
-            var title = Theme2.CreateLabel("LanvaVel " + AppInfo.Version, 13, true);
+            var title = LegacyTheme.CreateLabel("LanvaVel " + AppInfo.Version, 13, true);
             title.Location = new Point(158, 20);
             _licence.Location = new Point(330, 24);
             var signOut = new ActionButton { Text = "Sign out", Bounds = new Rectangle(ClientSize.Width - 250, 13, 120, 38), Anchor = AnchorStyles.Top | AnchorStyles.Right };

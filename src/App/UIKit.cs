@@ -10,7 +10,7 @@ namespace App
 	/// Maps older colour roles onto Theme. Panel, Card and Hover all return Theme.Panel, and Line
 	/// is transparent.
 	/// </summary>
-	internal static class Theme2
+	internal static class LegacyTheme
 	{
 		internal static void StyleForm(Form window)
 		{
@@ -45,7 +45,7 @@ namespace App
 			return Theme.CreateRoundedPath(bounds, radius);
 		}
 	}
-	internal class TintedPanel2 : TintedPanel, ITintProvider
+	internal class FilledPanel : TintedPanel, ITintProvider
 	{
 		/// <summary>
 		/// The tint properties report the same fill, client rectangle and 8 px radius that OnPaint

@@ -152,7 +152,7 @@ namespace Automation
                 }
                 result.HasDisc = true;
                 result.Disc = new Point(selected.X + 17, selected.Y + 12);
-                result.Stains = RusStains(frame, result.Board, result.Disc);
+                result.Stains = FindStains(frame, result.Board, result.Disc);
             }
             return result;
         }
@@ -181,7 +181,7 @@ namespace Automation
         /// Masks dark stain colours inside the board, blanks the eight column lines and the area around the disc,
         /// opens the mask and returns one point per remaining contour of at least 5 px area.
         /// </summary>
-        private static Point[] RusStains(Mat frame, Rectangle b, Point shift)
+        private static Point[] FindStains(Mat frame, Rectangle b, Point shift)
         {
             using (Mat mask = new Mat(frame.Size(), MatType.CV_8UC1, Scalar.Black))
             {
@@ -259,7 +259,7 @@ namespace Automation
             if (!now.IsBoard || !now.IsStable || now.FaceCount != 12) return false;
             int[] counts = new int[7];
             for (int i = 0; i < 12; i++) counts[(int)now.Colours[i]]++;
-            if (counts[(int)Color2.Unknown] != 0) return false;
+            if (counts[(int)CardColour.Unknown] != 0) return false;
             for (int colour = 1; colour < counts.Length; colour++) if (counts[colour] != 2) return false;
             RecordFaces(now);
             return true;
@@ -280,20 +280,20 @@ namespace Automation
                     LearnFace(i, now.Colours[i]);
         }
 
-        private void LearnFace(int index, Color2 colour)
+        private void LearnFace(int index, CardColour colour)
         {
-            if (colour == Color2.Unknown) return;
-            if (Known[index] != Color2.Unknown && Known[index] != colour)
+            if (colour == CardColour.Unknown) return;
+            if (Known[index] != CardColour.Unknown && Known[index] != colour)
                 throw new InvalidOperationException("Conflicting cached Russia face at position " + (index + 1) + ".");
             Known[index] = colour;
         }
 
         internal void MarkIfSameKnown(int first, int second)
         {
-            if (Known[first] != Color2.Unknown && Known[first] == Known[second]) Matched[first] = Matched[second] = true;
+            if (Known[first] != CardColour.Unknown && Known[first] == Known[second]) Matched[first] = Matched[second] = true;
         }
 
-        internal readonly Color2[] Known = new Color2[12];
+        internal readonly CardColour[] Known = new CardColour[12];
         internal readonly bool[] Matched = new bool[12];
 
         internal int MatchedCount
@@ -303,7 +303,7 @@ namespace Automation
 
         internal bool AllKnown
         {
-            get { foreach (Color2 c in Known) if (c == Color2.Unknown) return false; return true; }
+            get { foreach (CardColour c in Known) if (c == CardColour.Unknown) return false; return true; }
         }
 
         /// <summary>
@@ -315,7 +315,7 @@ namespace Automation
             int visible = 0;
             for (int i = 0; i < 12; i++)
                 for (int j = i + 1; j < 12; j++)
-                    if (!Matched[i] && !Matched[j] && Known[i] != Color2.Unknown && Known[j] != Color2.Unknown &&
+                    if (!Matched[i] && !Matched[j] && Known[i] != CardColour.Unknown && Known[j] != CardColour.Unknown &&
                         board.Sides[i] == Visibility.Hidden && board.Sides[j] == Visibility.Hidden && Known[i] == Known[j])
                         if (random.Next(++visible) == 0) { first = i; second = j; }
             if (first < 0) return false;
@@ -327,7 +327,7 @@ namespace Automation
         internal int FindKnownTwin(int index, BoardSnapshot board)
         {
             for (int i = 0; i < 12; i++)
-                if (i != index && !Matched[i] && Known[index] != Color2.Unknown && Known[i] == Known[index] &&
+                if (i != index && !Matched[i] && Known[index] != CardColour.Unknown && Known[i] == Known[index] &&
                     board.Sides[i] == Visibility.Hidden) return i;
             return -1;
         }
@@ -337,7 +337,7 @@ namespace Automation
         {
             int picked = -1, candidates = 0;
             for (int i = 0; i < 12; i++)
-                if (i != except && !Matched[i] && Known[i] == Color2.Unknown && board.Sides[i] == Visibility.Hidden)
+                if (i != except && !Matched[i] && Known[i] == CardColour.Unknown && board.Sides[i] == Visibility.Hidden)
                     if (random.Next(++candidates) == 0) picked = i;
             return picked;
         }
@@ -348,7 +348,7 @@ namespace Automation
             for (int i = 0; i < 12; i++)
                 for (int j = i + 1; j < 12; j++)
                     if (!Matched[i] && !Matched[j] && board.Sides[i] == Visibility.Face && board.Sides[j] == Visibility.Face &&
-                        Known[i] != Color2.Unknown && Known[i] == Known[j])
+                        Known[i] != CardColour.Unknown && Known[i] == Known[j])
                         { Matched[i] = Matched[j] = true; break; }
         }
     }

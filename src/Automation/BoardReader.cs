@@ -95,11 +95,11 @@ namespace Automation
                                         : max == green ? 120d + 60d * (blue - red) / chroma
                                         : 240d + 60d * (red - green) / chroma;
                                     if (hue < 0) hue += 360;
-                                    Color2 vote = hue < 22 || hue >= 346 ? Color2.Red
-                                        : hue < 84 ? Color2.Yellow
-                                        : hue < 170 ? Color2.Green
-                                        : hue < 264 ? Color2.Blue
-                                        : Color2.Purple;
+                                    CardColour vote = hue < 22 || hue >= 346 ? CardColour.Red
+                                        : hue < 84 ? CardColour.Yellow
+                                        : hue < 170 ? CardColour.Green
+                                        : hue < 264 ? CardColour.Blue
+                                        : CardColour.Purple;
                                     votes[(int)vote]++;
                                 }
                             }
@@ -117,10 +117,10 @@ namespace Automation
                             }
                             else top2 = Math.Max(top2, votes[c]);
                         }
-                        Color2 colour = top1 >= 30 && top1 >= top2 * 1.6 ? (Color2)winner
-                            : total < 25 && neutral >= 60 ? Color2.Gray
-                            : Color2.Unknown;
-                        if (colour == Color2.Unknown)
+                        CardColour colour = top1 >= 30 && top1 >= top2 * 1.6 ? (CardColour)winner
+                            : total < 25 && neutral >= 60 ? CardColour.Gray
+                            : CardColour.Unknown;
+                        if (colour == CardColour.Unknown)
                         {
                             result.UnknownCount++;
                         }

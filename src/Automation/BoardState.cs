@@ -30,7 +30,7 @@ namespace Automation
         }
 
         internal readonly Visibility[] Sides = new Visibility[12];
-        internal readonly Color2[] Colours = new Color2[12];
+        internal readonly CardColour[] Colours = new CardColour[12];
     }
 
     internal sealed class CardGrid

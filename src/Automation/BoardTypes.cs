@@ -7,7 +7,7 @@ namespace Automation
     internal enum Visibility { Unknown, Hidden, Face }
 
     /// <summary>A card face colour, in the hue order BoardReader votes in, then gray.</summary>
-    internal enum Color2 { Unknown, Red, Yellow, Green, Blue, Purple, Gray }
+    internal enum CardColour { Unknown, Red, Yellow, Green, Blue, Purple, Gray }
 
     /// <summary>What the card scan makes of the latest board read.</summary>
     internal enum LoadState { Waiting, Ready, Closed }

@@ -18,7 +18,7 @@ namespace Automation
         /// <summary>
         /// Set by the first Dispose so the template Mats are released only once.
         /// </summary>
-        private bool _isEnabled;
+        private bool _disposed;
 
         /// <summary>
         /// Random number generator seeded from a cryptographic random source.
@@ -235,9 +235,9 @@ namespace Automation
         /// </summary>
         public void Dispose()
         {
-            if (!_isEnabled)
+            if (!_disposed)
             {
-                _isEnabled = true;
+                _disposed = true;
                 foreach (OpenCvSharp.Mat mat in _templateMats)
                 {
                     mat?.Dispose();

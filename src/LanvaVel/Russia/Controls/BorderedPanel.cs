@@ -1,9 +1,9 @@
 namespace LanvaVel.Russia.Controls
 {
     /// <summary>
-    /// A setting or info row: TintedPanel2 paints its Fill and Border.
+    /// A setting or info row: FilledPanel paints its Fill and Border.
     /// </summary>
-    internal class BorderedPanel : App.TintedPanel2
+    internal class BorderedPanel : App.FilledPanel
     {
     }
 }

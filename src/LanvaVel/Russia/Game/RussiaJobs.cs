@@ -15,8 +15,8 @@ namespace LanvaVel.Russia.Game
         internal static void Run(string job, EngineHost host, CancellationToken token)
         {
             GameWindow window = GameWindow.Find();
-            // TemplateMatcher2 demands a supported window size (GameDisplayPolicy) before it looks.
-            using (TemplateMatcher2 marker = new TemplateMatcher2(window.Resolution))
+            // MarkerMatcher demands a supported window size (GameDisplayPolicy) before it looks.
+            using (MarkerMatcher marker = new MarkerMatcher(window.Resolution))
                 if (!marker.MatchesGameWindow(window))
                     throw new EngineHost.JobAbortException("The game window does not show the Russia server's marker.");
             Random random = new Random();

@@ -13,7 +13,7 @@ namespace Automation
     /// It works for exactly one resolution. It holds native images, so dispose it; the constructor
     /// disposes itself before rethrowing if loading fails.
     /// </summary>
-    internal sealed class TemplateMatcher2 : IDisposable
+    internal sealed class MarkerMatcher : IDisposable
     {
         /// <summary>
         /// Ink is the thresholded interior of the template. Expanded is Ink dilated by one pixel.
@@ -44,7 +44,7 @@ namespace Automation
         }
 
         private readonly System.Collections.Generic.List<Template> _templates = new System.Collections.Generic.List<Template>();
-        internal TemplateMatcher2(Size resolution)
+        internal MarkerMatcher(Size resolution)
         {
             GameDisplayPolicy.DemandSupported(resolution.Width, resolution.Height);
             _resolution = resolution;
