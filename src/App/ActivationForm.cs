@@ -64,9 +64,9 @@ internal sealed class ActivationForm : BaseForm
             {
                 await LicenseManager.Current.InitializeAsync();
             }
-            catch (Exception E)
+            catch (Exception exception)
             {
-                if (!IsDisposed) _message.Text = E.Message;
+                if (!IsDisposed) _message.Text = exception.Message;
                 OnBusy(false);
                 return;
             }
@@ -125,9 +125,9 @@ internal sealed class ActivationForm : BaseForm
             if (IsDisposed || _cancellation.IsCancellationRequested) return;
             _message.Text = StringTable.CachedText333();
         }
-        catch (Exception E)
+        catch (Exception exception)
         {
-            if (!IsDisposed) _message.Text = E.Message;
+            if (!IsDisposed) _message.Text = exception.Message;
         }
         finally
         {

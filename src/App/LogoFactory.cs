@@ -8,15 +8,15 @@ using Fonts;
 
 internal static class LogoFactory
 {
-    internal static PictureBox CreateLogo(Rectangle Bounds)
+    internal static PictureBox CreateLogo(Rectangle bounds)
     {
-        PictureBox View = new() { Name = StringTable.CachedText2(), AccessibleName = StringTable.CachedText3(), Bounds = Bounds, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, TabStop = false };
-        string Active = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.CachedText4(), StringTable.CachedText5(), StringTable.CachedText6());
-        if (File.Exists(Active))
-            using (Image Logo = Image.FromFile(Active))
-                View.Image = new Bitmap(Logo);
+        PictureBox view = new() { Name = StringTable.CachedText2(), AccessibleName = StringTable.CachedText3(), Bounds = bounds, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent, TabStop = false };
+        string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.CachedText4(), StringTable.CachedText5(), StringTable.CachedText6());
+        if (File.Exists(path))
+            using (Image logo = Image.FromFile(path))
+                view.Image = new Bitmap(logo);
         // The copied image lives exactly as long as the view.
-        View.Disposed += delegate { View.Image?.Dispose(); };
-        return View;
+        view.Disposed += delegate { view.Image?.Dispose(); };
+        return view;
     }
 }

@@ -185,25 +185,25 @@ namespace App
             // pairs at 100.
             for (int i = 0; i < PointCount; i++)
             {
-                PointF pointF = new PointF(this._points[i].X * (float)Width, this._points[i].Y * (float)Height);
+                PointF point = new PointF(this._points[i].X * Width, this._points[i].Y * Height);
                 for (int j = i + 1; j < PointCount; j++)
                 {
-                    PointF pointF2 = new PointF(this._points[j].X * (float)Width, this._points[j].Y * (float)Height);
-                    double distance = Math.Sqrt((pointF.X - pointF2.X) * (pointF.X - pointF2.X) + (pointF.Y - pointF2.Y) * (pointF.Y - pointF2.Y));
+                    PointF other = new PointF(this._points[j].X * Width, this._points[j].Y * Height);
+                    double distance = Math.Sqrt((point.X - other.X) * (point.X - other.X) + (point.Y - other.Y) * (point.Y - other.Y));
                     if (distance < 155.0)
                     {
                         // Line alpha falls from 29 at distance 0 to 0 at 155 px. At 77.5 px it is
                         // 14.
                         using (Pen pen = new Pen(Color.FromArgb((int)(29.0 * (1.0 - distance / 155.0)), Theme.Accent)))
                         {
-                            graphics.DrawLine(pen, pointF, pointF2);
+                            graphics.DrawLine(pen, point, other);
                         }
                     }
                 }
-                using (SolidBrush brush2 = new SolidBrush(Color.FromArgb(74, Theme.Accent)))
+                using (SolidBrush dotBrush = new SolidBrush(Color.FromArgb(74, Theme.Accent)))
                 {
                     // The dot's top-left corner sits on the point, not its centre.
-                    graphics.FillEllipse(brush2, pointF.X, pointF.Y, 2.5f, 2.5f);
+                    graphics.FillEllipse(dotBrush, point.X, point.Y, 2.5f, 2.5f);
                 }
             }
         }
@@ -231,22 +231,22 @@ namespace App
             }
             for (int i = 0; i < PointCount; i++)
             {
-                PointF pointF = this._points[i];
-                PointF pointF2 = this._velocities[i];
-                pointF.X += pointF2.X * MotionMultiplier * step;
-                pointF.Y += pointF2.Y * MotionMultiplier * step;
+                PointF point = this._points[i];
+                PointF velocity = this._velocities[i];
+                point.X += velocity.X * MotionMultiplier * step;
+                point.Y += velocity.Y * MotionMultiplier * step;
                 // The velocity flips once a point leaves 0..1. The point itself is not pulled
                 // back.
-                if (pointF.X < 0f || pointF.X > 1f)
+                if (point.X < 0f || point.X > 1f)
                 {
-                    pointF2.X *= -1f;
+                    velocity.X *= -1f;
                 }
-                if (pointF.Y < 0f || pointF.Y > 1f)
+                if (point.Y < 0f || point.Y > 1f)
                 {
-                    pointF2.Y *= -1f;
+                    velocity.Y *= -1f;
                 }
-                this._points[i] = pointF;
-                this._velocities[i] = pointF2;
+                this._points[i] = point;
+                this._velocities[i] = velocity;
             }
             _dirty = true;
             Invalidate(true);

@@ -80,11 +80,11 @@ namespace App
                 if (!state.TryGetValue(scope, out entry))
                     continue;
                 var wrapper = entry as Dictionary<string, object>;
-                object raw2;
-                if (wrapper == null || !wrapper.TryGetValue("document", out raw2) || !(raw2 is Dictionary<string, object>))
+                object document;
+                if (wrapper == null || !wrapper.TryGetValue("document", out document) || !(document is Dictionary<string, object>))
                     throw new InvalidOperationException("Desktop preferences are malformed: " + scope + ".");
                 Revisions[scope] = JsonHelper.GetLong(wrapper, "revision");
-                preferences[scope] = JsonHelper.SerializeJson(raw2);
+                preferences[scope] = JsonHelper.SerializeJson(document);
             }
             CloudPreferences.Initialize(preferences);
             var home = AppInfo.Home;
@@ -425,7 +425,7 @@ namespace App
         {
             using (var stream = File.OpenRead(path))
             {
-                return ComputeSha256((Stream)stream);
+                return ComputeSha256(stream);
             }
         }
         internal static byte[] GetUtf8Bytes(string text)

@@ -1,25 +1,21 @@
 namespace Automation
 {
-	using global::System;
-	using global::System.IO;
-	using global::System.Text;
-	using global::App.Text;
-	using global::LanvaVel.Contracts;
+	using System;
+	using System.IO;
+	using System.Text;
+	using App.Text;
+	using LanvaVel.Contracts;
 
-	[global::Automation.TagAttribute(1)]
-	[global::Automation.TagAttribute2(0)]
+	[TagAttribute(1)]
+	[TagAttribute2(0)]
 	internal static class ErrorLogger
 	{
-		private static readonly object Sync;
-		static ErrorLogger()
-		{
-			ErrorLogger.Sync = new object();
-		}
+		private static readonly object Sync = new object();
 
-		public static void LogException(Exception o)
+		public static void LogException(Exception exception)
 		{
 			// A null exception writes nothing.
-			if (o == null)
+			if (exception == null)
 			{
 				return;
 			}
@@ -33,9 +29,8 @@ namespace Automation
 				{
 					string path = Path.Combine(AppPaths.DataRoot, StringTable.LoadString639(), StringTable.LoadLogDirectoryName());
 					Directory.CreateDirectory(path);
-					string path2 = Path.Combine(path, StringTable.LoadString640());
-					string contents = DateTime.Now.ToString(StringTable.LoadString641()) + StringTable.LoadString642() + ((o == null) ? null : o.ToString()) + StringTable.LoadString643();
-					File.AppendAllText(path2, contents, Encoding.UTF8);
+					string contents = DateTime.Now.ToString(StringTable.LoadString641()) + StringTable.LoadString642() + exception.ToString() + StringTable.LoadString643();
+					File.AppendAllText(Path.Combine(path, StringTable.LoadString640()), contents, Encoding.UTF8);
 				}
 			}
 			catch (IOException)
