@@ -81,7 +81,7 @@ namespace Automation
       {
         // A control counts as an editor if it carries the editor tag, or if it is not a Label and
         // is either not a Panel or a panel that holds an editor at any depth.
-        if (object.Equals(control.Tag, (object) StringTable.EditorTag()) || !(control is Label) && (!(control is Panel) || FormTheme.HasEditors(control)))
+        if (object.Equals(control.Tag, StringTable.EditorTag()) || !(control is Label) && (!(control is Panel) || FormTheme.HasEditors(control)))
           return true;
       }
       return false;
@@ -93,7 +93,7 @@ namespace Automation
         yield return source.Text.Trim();
       // Labels are collected depth-first, ordered by Top and then Left at each level. Empty or
       // whitespace-only texts are skipped.
-      foreach (Control child in source.Controls.Cast<Control>().OrderBy<Control, int>((Func<Control, int>) (item => item.Top)).ThenBy<Control, int>((Func<Control, int>) (item => item.Left)))
+      foreach (Control child in source.Controls.Cast<Control>().OrderBy(item => item.Top).ThenBy(item => item.Left))
       {
         foreach (string text in FormTheme.GetLabelTexts(child))
           yield return text;
@@ -138,7 +138,7 @@ namespace Automation
       label.Text = text;
       label.AutoSize = true;
       label.Font = FormTheme.CreateFont(size, bold ? FontStyle.Bold : FontStyle.Regular);
-      label.ForeColor = color.HasValue ? color.GetValueOrDefault() : FormTheme.Ink;
+      label.ForeColor = color ?? FormTheme.Ink;
       label.BackColor = Color.Transparent;
       label.UseMnemonic = false;
       return label;
@@ -150,7 +150,7 @@ namespace Automation
       {
         // The handler applies the title bar once the handle exists, and again if the handle is
         // recreated. A handle that already exists is handled right away.
-        form.HandleCreated += (EventHandler) ((sender, e) => FormTheme.ApplyDarkTitleBar(form));
+        form.HandleCreated += (sender, e) => FormTheme.ApplyDarkTitleBar(form);
         if (form.IsHandleCreated)
           FormTheme.ApplyDarkTitleBar(form);
       }
@@ -217,8 +217,8 @@ namespace Automation
       }
       if (control is Button button)
       {
-        button.BackgroundImage = (Image) null;
-        button.Image = (Image) null;
+        button.BackgroundImage = null;
+        button.Image = null;
         button.FlatStyle = FlatStyle.Flat;
         button.FlatAppearance.BorderSize = 0;
         button.BackColor = FormTheme.Tint;
@@ -235,7 +235,7 @@ namespace Automation
 
     internal static int GetEditorWidth(Control editor, int rowWidth)
     {
-      if (object.Equals(editor.Tag, (object) StringTable.EditorTag()))
+      if (object.Equals(editor.Tag, StringTable.EditorTag()))
         return 92;
       if (editor is Slider)
         return Math.Min(240, rowWidth * 36 / 100);
@@ -261,21 +261,21 @@ namespace Automation
 
     internal static void ArrangePage(Form page)
     {
-      FormTheme.ApplyTheme((Control) page);
+      FormTheme.ApplyTheme(page);
       // Sorting by Top, then Left, makes the row order follow the page's designed layout.
-      Control[] controls = page.Controls.Cast<Control>().OrderBy<Control, int>((Func<Control, int>) (item => item.Top)).ThenBy<Control, int>((Func<Control, int>) (item => item.Left)).ToArray<Control>();
-      HiddenPanel[] hiddenPanels = controls.OfType<HiddenPanel>().ToArray<HiddenPanel>();
+      Control[] controls = page.Controls.Cast<Control>().OrderBy(item => item.Top).ThenBy(item => item.Left).ToArray();
+      HiddenPanel[] hiddenPanels = controls.OfType<HiddenPanel>().ToArray();
       // Settings are the non-label controls and the panels that hold at least one editor.
       // Everything else that is not a HiddenPanel becomes an info item.
-      Control[] settings = controls.Except<Control>((IEnumerable<Control>) hiddenPanels).Where<Control>((Func<Control, bool>) (item => !(item is Label) && (!(item is Panel) || FormTheme.HasEditors(item)))).ToArray<Control>();
-      Control[] infos = controls.Except<Control>((IEnumerable<Control>) hiddenPanels).Except<Control>((IEnumerable<Control>) settings).ToArray<Control>();
+      Control[] settings = controls.Except(hiddenPanels).Where(item => !(item is Label) && (!(item is Panel) || FormTheme.HasEditors(item))).ToArray();
+      Control[] infos = controls.Except(hiddenPanels).Except(settings).ToArray();
       bool hideInfo = page.Name != StringTable.InfoPageName();
       if (hideInfo)
       {
         // ConditionalWeakTable.Add throws when the key is already present, so the old entry is
         // removed first; this lets the same page be arranged again.
         FormTheme.JobGuides.Remove(page);
-        string[] guides = infos.SelectMany<Control, string>(new Func<Control, IEnumerable<string>>(FormTheme.GetLabelTexts)).ToArray<string>();
+        string[] guides = infos.SelectMany(FormTheme.GetLabelTexts).ToArray();
         // Label texts from the info items become the page's guide lines. When a page has none, the
         // per-page defaults are used instead.
         FormTheme.JobGuides.Add(page, guides.Length != 0 ? guides : FormTheme.GetDefaultGuides(page.Name));
@@ -307,17 +307,16 @@ namespace Automation
       flow.BackColor = FormTheme.Canvas;
       flow.Padding = new Padding(0, 0, 0, 8);
       flow.Margin = Padding.Empty;
-      page.Controls.Add((Control) flow);
+      page.Controls.Add(flow);
       if (settings.Length != 0)
       {
         // The header is added only when the page has settings.
-        Label header = FormTheme.CreateLabel(page.Name == StringTable.ModePageName() || page.Name == StringTable.AltJobPageName() ? StringTable.ModeSectionHeader() : StringTable.SectionHeader(), 8.5f, new Color?(FormTheme.Muted), true);
+        Label header = FormTheme.CreateLabel(page.Name == StringTable.ModePageName() || page.Name == StringTable.AltJobPageName() ? StringTable.ModeSectionHeader() : StringTable.SectionHeader(), 8.5f, FormTheme.Muted, true);
         header.Margin = new Padding(12, 0, 0, 11);
-        flow.Controls.Add((Control) header);
+        flow.Controls.Add(header);
       }
-      foreach (Control setting in settings)
+      foreach (Control original in settings)
       {
-        Control original = setting;
         BorderedPanel row = new BorderedPanel();
         row.Name = StringTable.RowNamePrefix() + original.Name;
         row.Margin = new Padding(0, 0, 0, 1);
@@ -326,12 +325,12 @@ namespace Automation
         original.Anchor = AnchorStyles.Top | AnchorStyles.Left;
         original.Location = Point.Empty;
         row.Controls.Add(original);
-        flow.Controls.Add((Control) row);
+        flow.Controls.Add(row);
         DemorganJobSettingsRow jobRow = original as DemorganJobSettingsRow;
         if (jobRow != null)
         {
           jobRow.BackColor = Color.Transparent;
-          row.SizeChanged += (EventHandler) ((sender, e) =>
+          row.SizeChanged += (sender, e) =>
           {
             // Below 100 px the row is still being built or collapsed, so layout is skipped. The
             // same guard is used by every row kind.
@@ -344,14 +343,14 @@ namespace Automation
             if (row.Height == height)
               return;
             row.Height = height;
-          });
+          };
         }
         else
         {
           if (original is FarmSettingsRow farmRow)
           {
             farmRow.BackColor = Color.Transparent;
-            row.SizeChanged += (EventHandler) ((sender, e) =>
+            row.SizeChanged += (sender, e) =>
             {
               if (row.Width < 100)
                 return;
@@ -360,14 +359,14 @@ namespace Automation
               if (row.Height == height)
                 return;
               row.Height = height;
-            });
+            };
           }
           else
           {
             if (original is FishingSettingsRow fishingRow)
             {
               fishingRow.BackColor = Color.Transparent;
-              row.SizeChanged += (EventHandler) ((sender, e) =>
+              row.SizeChanged += (sender, e) =>
               {
                 if (row.Width < 100)
                   return;
@@ -376,21 +375,21 @@ namespace Automation
                 if (row.Height == height)
                   return;
                 row.Height = height;
-              });
+              };
             }
             else
             {
               if (original is Panel panel)
               {
                 panel.BackColor = Color.Transparent;
-                Control[] editors = panel.Controls.Cast<Control>().Where<Control>((Func<Control, bool>) (item => !(item is Label) || object.Equals(item.Tag, (object) StringTable.EditorTag()))).OrderBy<Control, int>((Func<Control, int>) (item => item.Left)).ToArray<Control>();
+                Control[] editors = panel.Controls.Cast<Control>().Where(item => !(item is Label) || object.Equals(item.Tag, StringTable.EditorTag())).OrderBy(item => item.Left).ToArray();
                 // With a slider present, a stable sort moves toggle switches to the end, so they
                 // land at the right edge. The other editors keep their left-to-right order.
-                if (editors.Any<Control>((Func<Control, bool>) (item => item is Slider)))
-                  editors = editors.OrderBy<Control, int>((Func<Control, int>) (item => item is ToggleSwitch ? 1 : 0)).ToArray<Control>();
-                Label[] labels = panel.Controls.OfType<Label>().Where<Label>((Func<Label, bool>) (item => !object.Equals(item.Tag, (object) StringTable.EditorTag()))).OrderBy<Label, int>((Func<Label, int>) (item => item.Top)).ThenBy<Label, int>((Func<Label, int>) (item => item.Left)).ToArray<Label>();
+                if (editors.Any(item => item is Slider))
+                  editors = editors.OrderBy(item => item is ToggleSwitch ? 1 : 0).ToArray();
+                Label[] labels = panel.Controls.OfType<Label>().Where(item => !object.Equals(item.Tag, StringTable.EditorTag())).OrderBy(item => item.Top).ThenBy(item => item.Left).ToArray();
                 bool arranging = false;
-                Action arrange = (Action) (() =>
+                Action arrange = () =>
                 {
                   if (arranging || row.Width < 100)
                     return;
@@ -403,7 +402,7 @@ namespace Automation
                     int editorHeight = 28;
                     // Editors are placed from the right edge leftward with a 14 px gap. The last
                     // editor in the list ends up rightmost.
-                    foreach (Control editor in ((IEnumerable<Control>) editors).Reverse<Control>())
+                    foreach (Control editor in ((IEnumerable<Control>) editors).Reverse())
                     {
                       int width = FormTheme.GetEditorWidth(editor, row.Width);
                       editor.Anchor = AnchorStyles.Top | AnchorStyles.Left;
@@ -438,15 +437,15 @@ namespace Automation
                   {
                     arranging = false;
                   }
-                });
-                row.SizeChanged += (EventHandler) ((sender, e) => arrange());
+                };
+                row.SizeChanged += (sender, e) => arrange();
               }
               else
               {
                 // Any other control keeps its own height, with 8 px above and below. It is
                 // stretched to the row width less 14 px on each side.
                 row.Height = Math.Max(46, original.Height + 16);
-                row.SizeChanged += (EventHandler) ((sender, e) => original.SetBounds(14, 8, Math.Max(100, row.Width - 28), original.Height));
+                row.SizeChanged += (sender, e) => original.SetBounds(14, 8, Math.Max(100, row.Width - 28), original.Height);
               }
             }
           }
@@ -454,12 +453,11 @@ namespace Automation
       }
       if (!hideInfo && infos.Length != 0)
       {
-        Label header = FormTheme.CreateLabel(page.Name == StringTable.InfoPageName() ? StringTable.InfoPageHeader() : StringTable.InfoHeader(), 8.5f, new Color?(FormTheme.Muted), true);
+        Label header = FormTheme.CreateLabel(page.Name == StringTable.InfoPageName() ? StringTable.InfoPageHeader() : StringTable.InfoHeader(), 8.5f, FormTheme.Muted, true);
         header.Margin = new Padding(12, 22, 0, 11);
-        flow.Controls.Add((Control) header);
-        foreach (Control info in infos)
+        flow.Controls.Add(header);
+        foreach (Control original in infos)
         {
-          Control original = info;
           BorderedPanel row = new BorderedPanel();
           row.Name = StringTable.InfoRowNamePrefix() + original.Name;
           row.Fill = FormTheme.Canvas;
@@ -470,10 +468,10 @@ namespace Automation
           original.Location = Point.Empty;
           original.BackColor = Color.Transparent;
           row.Controls.Add(original);
-          flow.Controls.Add((Control) row);
+          flow.Controls.Add(row);
           bool arranging = false;
           Font infoFont = FormTheme.CreateFont(9.5f);
-          row.SizeChanged += (EventHandler) ((sender, e) =>
+          row.SizeChanged += (sender, e) =>
           {
             if (arranging)
               return;
@@ -482,7 +480,7 @@ namespace Automation
             {
               int top = 9;
               // Info labels are stacked in TabIndex order, not by position.
-              foreach (Label label in original.Controls.OfType<Label>().OrderBy<Label, int>((Func<Label, int>) (item => item.TabIndex)))
+              foreach (Label label in original.Controls.OfType<Label>().OrderBy(item => item.TabIndex))
               {
                 label.AutoSize = false;
                 label.ForeColor = FormTheme.Muted;
@@ -500,11 +498,11 @@ namespace Automation
             {
               arranging = false;
             }
-          });
+          };
         }
       }
       bool resizing = false;
-      Action resize = (Action) (() =>
+      Action resize = () =>
       {
         if (resizing)
           return;
@@ -530,16 +528,16 @@ namespace Automation
         {
           resizing = false;
         }
-      });
-      page.SizeChanged += (EventHandler) ((sender, e) => resize());
+      };
+      page.SizeChanged += (sender, e) => resize();
       // Rows change height later from their own SizeChanged handlers, which resizes the flow. The
       // page is then brought to the same height, except while resize itself is running.
-      flow.SizeChanged += (EventHandler) ((sender, e) =>
+      flow.SizeChanged += (sender, e) =>
       {
         if (resizing || page.Height == flow.Height)
           return;
         page.Height = flow.Height;
-      });
+      };
       resize();
     }
   }

@@ -104,18 +104,10 @@ namespace Automation
             {
                 return false;
             }
-            Bitmap capture = ImageMatcher.CaptureRegion(window, _bounds);
-            try
+            using (Bitmap capture = ImageMatcher.CaptureRegion(window, _bounds))
             {
                 // ContainsTemplate returns false for a null capture.
                 return ContainsTemplate(capture);
-            }
-            finally
-            {
-                if (capture != null)
-                {
-                    ((IDisposable)capture).Dispose();
-                }
             }
         }
 
@@ -190,7 +182,7 @@ namespace Automation
                             Cv2.InRange(gray, Scalar.Black, new Scalar(110.0), dark);
                             // External contours only, so holes inside a bright blob do not become
                             // separate candidates.
-                            Cv2.FindContours(bright, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple, default(Point?));
+                            Cv2.FindContours(bright, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
                             foreach (Point[] contour in contours)
                             {
                                 Rect box = Cv2.BoundingRect(contour);
@@ -289,8 +281,7 @@ namespace Automation
                     {
                         return false;
                     }
-                    Mat leftArea = new Mat(bright, new Rect(left, box.Top, box.Left - margin - left, box.Height));
-                    try
+                    using (Mat leftArea = new Mat(bright, new Rect(left, box.Top, box.Left - margin - left, box.Height)))
                     {
                         using (Mat rightArea = new Mat(bright, new Rect(box.Right + margin, box.Top, right - box.Right - margin, box.Height)))
                         {
@@ -298,13 +289,6 @@ namespace Automation
                             // wide and 11 at 1920, but never below 10.
                             int minimum = Math.Max(10, (int)Math.Round(20.0 * _scale * _scale));
                             return Cv2.CountNonZero(leftArea) >= minimum && Cv2.CountNonZero(rightArea) >= minimum;
-                        }
-                    }
-                    finally
-                    {
-                        if (leftArea != null)
-                        {
-                            ((IDisposable)leftArea).Dispose();
                         }
                     }
                 }

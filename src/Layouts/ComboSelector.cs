@@ -193,9 +193,9 @@ namespace Layouts
             {
                 graphics.DrawLines(pen, new PointF[3]
                 {
-                    new PointF(base.Width - 23, (float)base.Height / 2f - 2f),
-                    new PointF(base.Width - 19, (float)base.Height / 2f + 2f),
-                    new PointF(base.Width - 15, (float)base.Height / 2f - 2f)
+                    new PointF(base.Width - 23, base.Height / 2f - 2f),
+                    new PointF(base.Width - 19, base.Height / 2f + 2f),
+                    new PointF(base.Width - 15, base.Height / 2f - 2f)
                 });
             }
         }

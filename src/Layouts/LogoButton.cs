@@ -33,14 +33,14 @@ namespace Layouts
         {
             // Fits the logo into Width-28 by Height-16, keeping aspect. A 200x50 logo on a 132x38
             // button gives min(0.52, 0.44) = 0.44, so 88x22.
-            float scale = Math.Min((float)(Width - 28) / (float)this._logo.Width, (float)(Height - 16) / (float)this._logo.Height);
-            int width = (int)((float)this._logo.Width * scale);
-            int height = (int)((float)this._logo.Height * scale);
+            float scale = Math.Min((float)(Width - 28) / this._logo.Width, (float)(Height - 16) / this._logo.Height);
+            int width = (int)(this._logo.Width * scale);
+            int height = (int)(this._logo.Height * scale);
             using (ImageAttributes imageAttributes = new ImageAttributes())
             {
                 ColorMatrix colorMatrix = new ColorMatrix
                 {
-                    Matrix33 = ((float)(Selected ? 96 : 78) / 100f)
+                    Matrix33 = (Selected ? 96 : 78) / 100f
                 };
                 imageAttributes.SetColorMatrix(colorMatrix);
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;

@@ -114,7 +114,7 @@ namespace Layouts
             {
                 // A click in the strip outside the thumb jumps proportionally to that height.
                 // Dragging then continues from the new offset.
-                this._offset = (int)((double)e.Y / (double)Math.Max(1, Height) * (double)(this._content.Height - Height));
+                this._offset = (int)((double)e.Y / Math.Max(1, Height) * (this._content.Height - Height));
                 Arrange();
             }
             this._grabY = e.Y;
