@@ -135,7 +135,7 @@ namespace App
         {
             // Only an exact name with 32 lowercase hex digits is accepted. Anything else leaves
             // _readyEvent null.
-            if (args.Length == 2 && args[0] == "READY" && Regex.IsMatch(args[1], "^LanvaVelAppReady-" + "[0-9a-f]{32}$"))
+            if (args.Length == 2 && args[0] == "READY" && Regex.IsMatch(args[1], "^LanvaVelAppReady-[0-9a-f]{32}$"))
                 _readyEvent = args[1];
             // The Local\ prefix scopes the mutex to this session, so one instance runs per user
             // session.
@@ -185,7 +185,7 @@ namespace App
             // Each source is checked against the same pattern. An event that no longer exists is
             // ignored.
             foreach (var name in new[] { _readyEvent, requested })
-                if (!string.IsNullOrEmpty(name) && Regex.IsMatch(name, "^LanvaVelApp" + "Ready-[0-9a-f]{32}$"))
+                if (!string.IsNullOrEmpty(name) && Regex.IsMatch(name, "^LanvaVelAppReady-[0-9a-f]{32}$"))
                 {
                     try { using (var e = EventWaitHandle.OpenExisting(name)) e.Set(); } catch (WaitHandleCannotBeOpenedException) { }
                 }

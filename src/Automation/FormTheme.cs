@@ -30,7 +30,7 @@ namespace Automation
 
     internal static readonly Color Muted = Color.FromArgb(159, 169, 158);
 
-    internal static readonly Color Blue = Color.FromArgb(165, 199, 134);
+    internal static readonly Color Accent = Color.FromArgb(165, 199, 134);
 
     internal static readonly Color Tint = Color.FromArgb(36, 43, 36);
 
@@ -171,7 +171,7 @@ namespace Automation
       if (control is Slider slider)
       {
         slider.TrackColor = FormTheme.Line;
-        slider.FillColor = FormTheme.Blue;
+        slider.FillColor = FormTheme.Accent;
         slider.ThumbColor = FormTheme.Ink;
         slider.ThumbRadius = 3;
         slider.ValueColor = FormTheme.Ink;
@@ -179,7 +179,7 @@ namespace Automation
       }
       if (control is ToggleSwitch toggleSwitch)
       {
-        toggleSwitch.OnBackColor = FormTheme.Blue;
+        toggleSwitch.OnBackColor = FormTheme.Accent;
         toggleSwitch.OffBackColor = FormTheme.Line;
         toggleSwitch.ThumbColor = FormTheme.Ink;
         toggleSwitch.UseThumbShadow = false;
@@ -187,7 +187,7 @@ namespace Automation
       }
       if (control is PinkCheckBox pinkCheckBox)
       {
-        pinkCheckBox.OnBackColor = FormTheme.Blue;
+        pinkCheckBox.OnBackColor = FormTheme.Accent;
         pinkCheckBox.OffBackColor = FormTheme.Canvas;
         pinkCheckBox.OffBorderColor = FormTheme.Muted;
         pinkCheckBox.CheckMarkColor = FormTheme.Canvas;
