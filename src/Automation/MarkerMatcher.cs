@@ -182,7 +182,7 @@ namespace Automation
                             Cv2.InRange(gray, Scalar.Black, new Scalar(110.0), dark);
                             // External contours only, so holes inside a bright blob do not become
                             // separate candidates.
-                            Cv2.FindContours(bright, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                            Cv2.FindContours(bright, out Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
                             foreach (Point[] contour in contours)
                             {
                                 Rect box = Cv2.BoundingRect(contour);
@@ -231,12 +231,10 @@ namespace Automation
                                                             {
                                                                 return true;
                                                             }
-                                                            continue;
                                                         }
                                                     }
                                                 }
                                             }
-                                            continue;
                                         }
                                     }
                                 }
